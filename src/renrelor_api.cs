@@ -110,7 +110,7 @@ namespace spv40_renrelor
 
                     if (err != (int)libusb_error.LIBUSB_SUCCESS)
                     {
-                        my_log.write($"read spv40_hid read error:{err}\r\n");
+                        my_log.write($"write spv40_hid write error:{err}\r\n");
                         return (int)-1;
                     }
 
@@ -367,7 +367,7 @@ namespace spv40_renrelor
             {
                 if (msg_recv.msg_head.cmd != (message.MSG_CMD_END_AND_REBOOT | message.msg_cmd_type_rsp))
                 {
-                    my_log.write("renrelor_cmd_read_flash_data ack cmd error!\r\n");
+                    my_log.write("renrelor_cmd_end_and_reboot ack cmd error!\r\n");
                     return -1;
                 }
             }
