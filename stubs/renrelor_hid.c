@@ -69,9 +69,16 @@ static void put_u32(uint8_t *p, uint32_t v) { p[0] = v; p[1] = v >> 8; p[2] = v 
 /* Queues one reply frame, split into zero-padded reports. */
 static void reply(uint16_t request, uint8_t seq, const uint8_t *content, uint32_t length)
 {
-    uint8_t frame[HEAD_SIZE + MAX_CONTENT + 4] = {0};
     uint16_t cmd = (request & 0x00FF) | 0x0200;
-    uint32_t size = HEAD_SIZE;
+    uint32_t size = HEAD_SIZE + (length != 0 ? length + 4 : 0);
+    uint32_t padded = (size + REPORT_SIZE - 1) / REPORT_SIZE * REPORT_SIZE;
+    memmove(tx_queue, tx_queue + tx_start, tx_end - tx_start);
+    tx_end -= tx_start;
+    tx_start = 0;
+    if (tx_end + padded > sizeof tx_queue)
+        tx_end = 0; /* more unread replies than the queue holds: the oldest are lost */
+    uint8_t *frame = tx_queue + tx_end;
+    memset(frame, 0, padded);
     put_u32(frame, MSG_MAGIC);
     frame[4] = cmd;
     frame[5] = cmd >> 8;
@@ -83,16 +90,7 @@ static void reply(uint16_t request, uint8_t seq, const uint8_t *content, uint32_
     {
         memcpy(frame + HEAD_SIZE, content, length);
         put_u32(frame + HEAD_SIZE + length, crc_calcu(content, length));
-        size += length + 4;
     }
-    memmove(tx_queue, tx_queue + tx_start, tx_end - tx_start);
-    tx_end -= tx_start;
-    tx_start = 0;
-    uint32_t padded = (size + REPORT_SIZE - 1) / REPORT_SIZE * REPORT_SIZE;
-    if (tx_end + padded > sizeof tx_queue)
-        tx_end = 0; /* more unread replies than the queue holds: the oldest are lost */
-    memset(tx_queue + tx_end, 0, padded);
-    memcpy(tx_queue + tx_end, frame, size);
     tx_end += padded;
 }
 
