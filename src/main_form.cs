@@ -174,7 +174,7 @@ namespace spv40_renrelor
         }
 
         // 设备作业在后台线程运行，期间按钮禁用
-        void start_job(Func<bool> job)
+        void start_job(Action job)
         {
             set_buttons(false);
             Thread thread = new Thread(() =>
@@ -238,7 +238,7 @@ namespace spv40_renrelor
         }
 
         // 连接设备、握手后执行作业；无论成败都关闭设备
-        bool run_device_job(Action<renrelor_api> job)
+        void run_device_job(Action<renrelor_api> job)
         {
             IntPtr handle = IntPtr.Zero;
             bool usb_ready = false;
@@ -254,12 +254,10 @@ namespace spv40_renrelor
                 report(tr("握手：", "Handshake: ") + Encoding.ASCII.GetString(spv_info));
                 job(api);
                 report(tr("完成", "Done"));
-                return true;
             }
             catch (Exception ex)
             {
                 report(tr("失败：", "Failed: ") + ex.Message);
-                return false;
             }
             finally
             {
@@ -313,9 +311,9 @@ namespace spv40_renrelor
             return datas.ToArray();
         }
 
-        bool download_job(string file_name)
+        void download_job(string file_name)
         {
-            return run_device_job(api =>
+            run_device_job(api =>
             {
                 List<bin_file> bins = new List<bin_file>();
                 Byte[] firmware = File.ReadAllBytes(file_name);
@@ -369,9 +367,9 @@ namespace spv40_renrelor
             });
         }
 
-        bool read_job()
+        void read_job()
         {
-            return run_device_job(api =>
+            run_device_job(api =>
             {
                 File.WriteAllBytes(config.read_data_file, read_data(api, config.read_addr, config.read_length));
                 report(tr("数据保存至：", "Data saved to: ") + config.read_data_file);
