@@ -221,7 +221,7 @@ namespace spv40_renrelor
                             {
                                 msg_field_offset = 0;
 
-                                // Cleared here because the head CRC is assembled with OR below and
+                                // Cleared here because both CRCs are assembled with OR below and
                                 // must start from zero.
                                 msg_head.magic = msg_magic;
                                 msg_head.cmd = 0;
@@ -229,6 +229,7 @@ namespace spv40_renrelor
                                 msg_head.flag = 0;
                                 msg_head.length = 0;
                                 msg_head.crc = 0;
+                                msg_body.crc = 0;
 
                                 msg_step = msg_step_cmd;
                             }
@@ -326,8 +327,7 @@ namespace spv40_renrelor
 
                         break;
                     case msg_step_body_crc:
-                        // Assembled with OR onto the current msg_body.crc. The magic step does not
-                        // clear this field.
+                        // Assembled with OR onto msg_body.crc, which the magic step clears.
                         msg_body.crc = msg_body.crc | ((UInt32)value << (msg_field_offset * 8));
                         msg_field_offset++;
                         if (msg_field_offset >= 4)

@@ -68,8 +68,7 @@ namespace spv40_renrelor
         /// <summary>
         /// Sends one frame and waits for one complete reply frame. Returns 0 on success, -1 on a
         /// write error, -2 on a read error, -3 when no valid frame arrives before the deadline, and
-        /// -4 on an exception. Fresh message objects per call keep both CRC fields at zero before
-        /// they are ORed together.
+        /// -4 on an exception.
         /// </summary>
         private int renrelor_transmit(message msg_send, ref message msg_recv, int timeout)
         {

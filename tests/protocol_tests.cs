@@ -16,16 +16,19 @@ namespace spv40_renrelor.tests
         }
 
         [Fact]
-        public void frame_from_msg_create_parses_back_whole()
+        public void frames_from_msg_create_parse_back_whole_one_after_another()
         {
+            message first = new message();
+            first.msg_create(0x0223, 0, 0, new Byte[] { 0xF0, 0x0F });
             message sent = new message();
             sent.msg_create(0x0121, 7, 1, new Byte[] { 1, 2, 3, 0x42, 0x55 });
             message parser = new message();
 
-            bool[] got = sent.msg_to_array().Select(parser.msg_recv_handler).ToArray();
+            bool[] got = first.msg_to_array().Concat(sent.msg_to_array()).Select(parser.msg_recv_handler).ToArray();
 
-            Assert.Equal(got.Length - 1, Array.IndexOf(got, true));
-            Assert.Equal(1, got.Count(value => value));
+            Assert.Equal(first.msg_to_array().Length - 1, Array.IndexOf(got, true));
+            Assert.Equal(got.Length - 1, Array.LastIndexOf(got, true));
+            Assert.Equal(2, got.Count(value => value));
             Assert.Equal(0x0121, parser.msg_head.cmd);
             Assert.Equal(7, parser.msg_head.seq);
             Assert.Equal(1, parser.msg_head.flag);
