@@ -24,33 +24,33 @@ namespace spv40_renrelor
                 return -1;
             }
 
-            List<byte> list = new List<byte>();
+            List<byte> encrypted = new List<byte>();
             for (int i = 0; i < datas.Length; i += 32)
             {
-                int[] i1 = new int[8];
-                byte[] block = datas.Skip(i).Take(32).ToArray<byte>();
-                for (int i2 = 0; i2 < 8; i2++)
+                int[] planes = new int[8];
+                byte[] block = datas.Skip(i).Take(32).ToArray();
+                for (int bit = 0; bit < 8; bit++)
                 {
-                    for (int i3 = 0; i3 < 32; i3++)
+                    for (int n = 0; n < 32; n++)
                     {
-                        i1[i2] |= ((((int)block[i3] & (1 << (int)i2)) == 0) ? 0 : (1 << (int)i3));
+                        planes[bit] |= (((block[n] & (1 << bit)) == 0) ? 0 : (1 << n));
                     }
                 }
-                int[] i4 = new int[8];
-                i4[0] = i1[0] ^ seed;
-                i4[1] = i1[1] ^ i4[0];
-                i4[2] = i1[2] ^ i4[1];
-                i4[3] = i1[3] ^ i4[2];
-                i4[4] = i1[4] ^ i4[3];
-                i4[5] = i1[5] ^ i4[4];
-                i4[6] = i1[6] ^ i4[5];
-                i4[7] = i1[7] ^ i4[6];
-                for (int i5 = 0; i5 < 8; i5++)
+                int[] chained = new int[8];
+                chained[0] = planes[0] ^ seed;
+                chained[1] = planes[1] ^ chained[0];
+                chained[2] = planes[2] ^ chained[1];
+                chained[3] = planes[3] ^ chained[2];
+                chained[4] = planes[4] ^ chained[3];
+                chained[5] = planes[5] ^ chained[4];
+                chained[6] = planes[6] ^ chained[5];
+                chained[7] = planes[7] ^ chained[6];
+                for (int plane = 0; plane < 8; plane++)
                 {
-                    list.AddRange(BitConverter.GetBytes(i4[i5]));
+                    encrypted.AddRange(BitConverter.GetBytes(chained[plane]));
                 }
             }
-            datas = list.ToArray();
+            datas = encrypted.ToArray();
             return 0;
         }
 
@@ -82,8 +82,8 @@ namespace spv40_renrelor
                 return;
             }
 
-            string text = txb_input_file.Text;
-            if (!File.Exists(text))
+            string file_name = txb_input_file.Text;
+            if (!File.Exists(file_name))
             {
                 MessageBox.Show("找不到APP固件！", "错误", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                 return;
@@ -96,20 +96,20 @@ namespace spv40_renrelor
             }
 
             // 去除可能的0x
-            string str = txb_seed.Text.ToLower();
-            if (str.StartsWith("0x"))
+            string seed_text = txb_seed.Text.ToLower();
+            if (seed_text.StartsWith("0x"))
             {
-                str = str.Remove(0, 2);
+                seed_text = seed_text.Remove(0, 2);
             }
 
             int seed;
-            if (!int.TryParse(str, System.Globalization.NumberStyles.HexNumber, null, out seed))
+            if (!int.TryParse(seed_text, System.Globalization.NumberStyles.HexNumber, null, out seed))
             {
                 MessageBox.Show("秘钥格式错误！", "错误", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                 return;
             }
 
-            FileInfo fileInfo = new FileInfo(text);
+            FileInfo fileInfo = new FileInfo(file_name);
             if (fileInfo.Length < 0x1000) //这都不够一个向量表大
             {
                 MessageBox.Show("固件长度过短，无法处理！", "错误", MessageBoxButtons.OK, MessageBoxIcon.Hand);
@@ -121,7 +121,7 @@ namespace spv40_renrelor
             // 读取文件
             try
             {
-                using (StreamReader streamReader = new StreamReader(text))
+                using (StreamReader streamReader = new StreamReader(file_name))
                 {
                     streamReader.BaseStream.Read(bytes, 0, (int)fileInfo.Length);
                 }
@@ -133,9 +133,9 @@ namespace spv40_renrelor
             }
 
             // 解析文件--检查头4字节
-            int num = 0x40565053; //判断有没头
-            int num2 = BitConverter.ToInt32(bytes, 4);
-            if (num2 != num)
+            int head_magic = 0x40565053; //判断有没头
+            int file_magic = BitConverter.ToInt32(bytes, 4);
+            if (file_magic != head_magic)
             {
                 MessageBox.Show("无法识别的固件！", "错误", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                 return;
@@ -143,14 +143,14 @@ namespace spv40_renrelor
 
             // 解析文件--磁盘分区1和数据偏移
             int disk_part1 = BitConverter.ToInt32(bytes, 8);
-            int num3 = disk_part1 & 0xffffff;
+            int data_offset = disk_part1 & 0xffffff;
 
             // 解析文件--加密长度
             int endecrypt_len = BitConverter.ToInt32(bytes, 16);
 
             // 解析文件--检查芯片是否兼容
             int chipsinfo = BitConverter.ToInt32(bytes, 12);
-            if ((long)(chipsinfo & 0xffffff00u) != 0x4F414D00)
+            if ((chipsinfo & 0xffffff00u) != 0x4F414D00)
             {
                 MessageBox.Show("不兼容的固件！", "错误", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                 return;
@@ -164,9 +164,9 @@ namespace spv40_renrelor
             }
 
             // 加密数据
-            byte[] array = bytes.Skip(num3).Take(endecrypt_len).ToArray<byte>();
-            do_encrypt(ref array, seed);
-            array.CopyTo(bytes, num3);
+            byte[] encrypt_data = bytes.Skip(data_offset).Take(endecrypt_len).ToArray();
+            do_encrypt(ref encrypt_data, seed);
+            encrypt_data.CopyTo(bytes, data_offset);
 
             // 保存文件
             SaveFileDialog saveFileDialog = new SaveFileDialog();

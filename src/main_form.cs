@@ -125,13 +125,13 @@ namespace spv40_renrelor
                 error = tr("读取长度必须大于0！", "The read length must be above 0!");
             }
             // 去除可能的0x
-            string str = txb_read_addr.Text.ToLower();
-            if (str.StartsWith("0x"))
+            string addr_text = txb_read_addr.Text.ToLower();
+            if (addr_text.StartsWith("0x"))
             {
-                str = str.Remove(0, 2);
+                addr_text = addr_text.Remove(0, 2);
             }
             uint addr;
-            if (uint.TryParse(str, NumberStyles.HexNumber, null, out addr))
+            if (uint.TryParse(addr_text, NumberStyles.HexNumber, null, out addr))
             {
                 config.read_addr = addr;
             }
