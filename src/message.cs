@@ -159,7 +159,7 @@ namespace spv40_renrelor
         /// </summary>
         public void msg_recv_init()
         {
-            msg_step = 0;
+            msg_step = msg_step_magic;
             msg_field_offset = 0;
         }
 
@@ -180,12 +180,11 @@ namespace spv40_renrelor
                 switch (msg_step)
                 {
                     case msg_step_magic:
-                        uint magic_value = msg_magic;
                         // Bytes that do not match the first magic byte are skipped. err stays
                         // false, so the loop ends.
                         if (msg_field_offset == 0)
                         {
-                            if (value == (Byte)(magic_value & 0xFF))
+                            if (value == (Byte)(msg_magic & 0xFF))
                             {
                                 msg_field_offset++;
                             }
@@ -193,7 +192,7 @@ namespace spv40_renrelor
                         }
                         else if (msg_field_offset == 1)
                         {
-                            if (value == (Byte)((magic_value >> 8) & 0xFF))
+                            if (value == (Byte)((msg_magic >> 8) & 0xFF))
                             {
                                 msg_field_offset++;
                             }
@@ -205,7 +204,7 @@ namespace spv40_renrelor
                         }
                         else if (msg_field_offset == 2)
                         {
-                            if (value == (Byte)((magic_value >> 16) & 0xFF))
+                            if (value == (Byte)((msg_magic >> 16) & 0xFF))
                             {
                                 msg_field_offset++;
                             }
@@ -217,7 +216,7 @@ namespace spv40_renrelor
                         }
                         else if (msg_field_offset == 3)
                         {
-                            if (value == (Byte)((magic_value >> 24) & 0xFF))
+                            if (value == (Byte)((msg_magic >> 24) & 0xFF))
                             {
                                 msg_field_offset = 0;
 
@@ -244,7 +243,7 @@ namespace spv40_renrelor
                     case msg_step_cmd:
                         if (msg_field_offset == 0)
                         {
-                            msg_head.cmd = (ushort)value;
+                            msg_head.cmd = value;
                             msg_field_offset++;
                         }
                         else if (msg_field_offset == 1)
@@ -288,8 +287,7 @@ namespace spv40_renrelor
                         {
                             msg_field_offset = 0;
 
-                            var tmp = msg_head_to_array();
-                            UInt32 msg_head_crc = crc32.crc_calcu(tmp.Take(10).ToArray());
+                            UInt32 msg_head_crc = crc32.crc_calcu(msg_head_to_array().Take(10).ToArray());
                             // A bad head CRC drops the frame, and its last byte is rescanned as a
                             // possible magic start.
                             if (msg_head_crc == msg_head.crc)
@@ -334,7 +332,6 @@ namespace spv40_renrelor
                         {
                             msg_field_offset = 0;
 
-                            var tmp = msg_body_to_array();
                             UInt32 msg_body_crc = crc32.crc_calcu(msg_body.content);
                             // Covers the content only, the same as msg_create. Whether it matches
                             // or not, parsing returns to the magic state for the next frame.
