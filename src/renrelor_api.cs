@@ -72,8 +72,6 @@ namespace spv40_renrelor
         /// </summary>
         private int renrelor_transmit(message msg_send, ref message msg_recv, int timeout)
         {
-            string log1 = string.Empty;
-
             List<Byte> msg_tmp = new List<Byte>();
             Byte[] msg_b = msg_send.msg_to_array();
 
@@ -92,15 +90,15 @@ namespace spv40_renrelor
                 {
                     // A 1042-byte frame (14 head + 1024 content + 4 CRC) goes out as three
                     // reports: 512 bytes, 512 bytes, then 18 bytes followed by 494 zeros.
-                    int this_join_size = remaining > usb_pack_size ? usb_pack_size : remaining;
+                    int this_chunk_size = remaining > usb_pack_size ? usb_pack_size : remaining;
 
-                    for (int i = 0; i < this_join_size; i++)
+                    for (int i = 0; i < this_chunk_size; i++)
                     {
                         buffer[i] = msg_b[offset + i];
                     }
                     // Clear the tail so bytes from the previous chunk are not sent again as
                     // padding.
-                    for (int i = this_join_size; i < usb_pack_size; i++)
+                    for (int i = this_chunk_size; i < usb_pack_size; i++)
                     {
                         buffer[i] = 0;
                     }
@@ -110,11 +108,11 @@ namespace spv40_renrelor
                     if (err != (int)libusb_error.LIBUSB_SUCCESS)
                     {
                         my_log.write($"write spv40_hid write error:{err}\r\n");
-                        return (int)-1;
+                        return -1;
                     }
 
-                    remaining -= this_join_size;
-                    offset += this_join_size;
+                    remaining -= this_chunk_size;
+                    offset += this_chunk_size;
                 }
 
                 bool isRecvOk = false;
@@ -122,22 +120,22 @@ namespace spv40_renrelor
                 // timeout is an overall deadline in milliseconds. Each read passes its own 10000
                 // timeout, so the wait can overrun the deadline by one read, and at least one read
                 // always happens.
-                DateTime TimeOut = DateTime.Now.AddMilliseconds(timeout);
+                DateTime deadline = DateTime.Now.AddMilliseconds(timeout);
                 do
                 {
-                    Byte[] buffer2 = new Byte[usb_pack_size];
+                    Byte[] read_buffer = new Byte[usb_pack_size];
 
                     transferredLength = 0;
                     // A read timeout is not treated as an error; the loop simply reads again until
                     // the deadline.
-                    err = spv40_hid.spv40_hid_read(spv40_handle, endpoint_in, buffer2, buffer2.Length, ref transferredLength, 10000);
+                    err = spv40_hid.spv40_hid_read(spv40_handle, endpoint_in, read_buffer, read_buffer.Length, ref transferredLength, 10000);
                     if (err == (int)libusb_error.LIBUSB_SUCCESS)
                     {
                         // All 512 bytes are parsed regardless of transferredLength. Bytes after
                         // the first complete frame in this report are discarded.
                         for (int c = 0; c < usb_pack_size; c++)
                         {
-                            Byte value = buffer2[c];
+                            Byte value = read_buffer[c];
 
                             msg_tmp.Add(value);
                             if (msg_recv.msg_recv_handler(value))
@@ -153,10 +151,10 @@ namespace spv40_renrelor
                     else
                     {
                         my_log.write($"read spv40_hid read error:{err}\r\n");
-                        return (int)-2;
+                        return -2;
                     }
 
-                } while (DateTime.Now < TimeOut && isRecvOk == false);
+                } while (DateTime.Now < deadline && isRecvOk == false);
 
                 // The log holds every byte fed to the parser, padding included.
                 my_log.write("recv:" + BitConverter.ToString(msg_tmp.ToArray()).Replace("-", " ") + "\r\n");
@@ -164,16 +162,16 @@ namespace spv40_renrelor
                 if (isRecvOk == false)
                 {
                     my_log.write($"renrelor_transmit timeout!\r\n");
-                    return (int)-3;
+                    return -3;
                 }
             }
             catch (Exception err)
             {
                 my_log.write("renrelor_transmit err:" + err.Message + "\r\n");
-                return (int)-4;
+                return -4;
             }
 
-            return (int)0;
+            return 0;
         }
 
         /// <summary>
@@ -205,7 +203,7 @@ namespace spv40_renrelor
                     my_log.write("handshake ack cmd error!\r\n");
                     return -1;
                 }
-                spv_info = msg_recv.msg_body.content.Take((int)msg_recv.msg_head.length).ToArray();
+                spv_info = msg_recv.msg_body.content.Take(msg_recv.msg_head.length).ToArray();
             }
 
             return 0;
@@ -343,7 +341,7 @@ namespace spv40_renrelor
                 // Copies exactly the length announced in the reply head. A zero-length reply
                 // yields an empty array.
                 datas = new Byte[msg_recv.msg_head.length];
-                msg_recv.msg_body.content.Take((int)msg_recv.msg_head.length).ToArray().CopyTo(datas, 0);
+                msg_recv.msg_body.content.Take(msg_recv.msg_head.length).ToArray().CopyTo(datas, 0);
             }
             return 0;
         }
@@ -577,7 +575,7 @@ namespace spv40_renrelor
                 }
 
                 datas = new Byte[msg_recv.msg_head.length];
-                msg_recv.msg_body.content.Take((int)msg_recv.msg_head.length).ToArray().CopyTo(datas, 0);
+                msg_recv.msg_body.content.Take(msg_recv.msg_head.length).ToArray().CopyTo(datas, 0);
             }
             return 0;
         }
